@@ -10,7 +10,8 @@ namespace System.Windows.Automation {
 	internal sealed class Node {
 		public int Handle; public string Class, Flags, Type, AutomationId, Text; public Rect Bounds;
 		public Node Parent; public List<Node> Children = new List<Node>();
-		public bool Window { get { return Flags.IndexOf('w') >= 0; } }
+		public bool Window { get { return Has('w'); } }
+		public bool Has(char flag) { return Flags.IndexOf(flag) >= 0; }
 	}
 
 	public sealed class AutomationElement {
@@ -87,10 +88,10 @@ namespace System.Windows.Automation {
 				case "ControlType": return (ControlType)typeof(ControlType).GetField(Node.Type)?.GetValue(null);
 				case "AutomationId": return Node.AutomationId;
 				case "BoundingRectangle": return Node.Bounds;
-				case "IsEnabled": return Node.Flags.IndexOf('e') >= 0;
-				case "IsOffscreen": return Node.Flags.IndexOf('o') >= 0 || Node.Window && !IsWindowVisible(new IntPtr(Node.Handle));
-				case "IsInvokePatternAvailable": return Node.Flags.IndexOf('i') >= 0;
-				case "IsSelected": return Node.Flags.IndexOf('s') >= 0;
+				case "IsEnabled": return Node.Has('e');
+				case "IsOffscreen": return Node.Has('o') || Node.Window && !IsWindowVisible(new IntPtr(Node.Handle));
+				case "IsInvokePatternAvailable": return Node.Has('i');
+				case "IsSelected": return Node.Has('s');
 			}
 			throw new ArgumentException("Property not supported");
 		}
@@ -138,9 +139,10 @@ namespace System.Windows.Automation {
 			return element.Node.Children.Count > 0 ? AutomationElement.Of(element.Node.Children[0]) : null;
 		}
 		public AutomationElement GetNextSibling(AutomationElement element, CacheRequest request) {
-			List<Node> siblings = element.Node.Parent == null ? new List<Node>() : element.Node.Parent.Children;
+			if (element.Node.Parent == null) return null;
+			List<Node> siblings = element.Node.Parent.Children;
 			int next = siblings.IndexOf(element.Node) + 1;
-			return next > 0 && next < siblings.Count ? AutomationElement.Of(siblings[next]) : null;
+			return next < siblings.Count ? AutomationElement.Of(siblings[next]) : null;
 		}
 	}
 
@@ -180,7 +182,7 @@ namespace System.Windows.Automation {
 			private readonly AutomationElement element;
 			internal ValuePatternInformation(AutomationElement element) { this.element = element; }
 			public string Value { get { return element.Text; } }
-			public bool IsReadOnly { get { return element.Node.Flags.IndexOf('r') >= 0; } }
+			public bool IsReadOnly { get { return element.Node.Has('r'); } }
 		}
 	}
 }
