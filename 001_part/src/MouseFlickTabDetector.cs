@@ -78,8 +78,8 @@ public static class TabDetector {
 				Entry entry = pending.Dequeue();
 				try {
 					AutomationElement element = entry.Element;
-					System.Windows.Automation.AutomationElement.AutomationElementInformation info = element.Cached;
-					System.Windows.Automation.ControlType type = info.ControlType;
+					AutomationElement.AutomationElementInformation info = element.Cached;
+					ControlType type = info.ControlType;
 					// Document subtrees are never entered.
 					if (type == ControlType.Document) continue;
 					bool ribbon = entry.Ribbon || (info.AutomationId ?? "").IndexOf("ribbon", StringComparison.OrdinalIgnoreCase) >= 0;

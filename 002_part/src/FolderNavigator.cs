@@ -13,7 +13,7 @@ using System.Windows.Automation;
 using Microsoft.CSharp.RuntimeBinder;
 public static class FolderNavigator {
  public const string ThisPcPath = "::{20D04FE0-3AEA-1069-A2D8-08002B30309D}";
- static readonly System.Collections.Generic.Dictionary<string,Guid> KnownFolders=new System.Collections.Generic.Dictionary<string,Guid>(StringComparer.OrdinalIgnoreCase){
+ static readonly Dictionary<string,Guid> KnownFolders=new Dictionary<string,Guid>(StringComparer.OrdinalIgnoreCase){
   {"Downloads",new Guid("374DE290-123F-4565-9164-39C4925E467B")},
   {"Desktop",new Guid("B4BFCC3A-DB2C-424C-B029-7FE99A87C641")},
   {"Documents",new Guid("FDD39AD0-238F-46AF-ADB4-6C85480369C7")},
