@@ -7,10 +7,8 @@ using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Automation;
-using Microsoft.CSharp.RuntimeBinder;
 public static class FolderNavigator {
  public const string ThisPcPath = "::{20D04FE0-3AEA-1069-A2D8-08002B30309D}";
  static readonly Dictionary<string,Guid> KnownFolders=new Dictionary<string,Guid>(StringComparer.OrdinalIgnoreCase){
